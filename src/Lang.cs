@@ -15,6 +15,17 @@ namespace TrashStation
             return string.Format(CultureInfo.InvariantCulture, T(english), args);
         }
 
+        public static string T(string english)
+        {
+            // English, or a text with no entry, stays the key itself.
+            if (Current == Language.English || !texts.TryGetValue(english, out var translated))
+            {
+                return english;
+            }
+
+            return translated[Current == Language.Chinese ? 0 : 1];
+        }
+
         /// <summary>
         /// Exposes every entry with its translations, keyed by the English text.
         /// </summary>
@@ -53,5 +64,12 @@ namespace TrashStation
             ["Burned: {0} items = {1}"] = new[] { "已焚烧：{0} 个物品 = {1}", "Yakılan: {0} eşya = {1}" },
             ["Burned: {0} items, {1} points"] = new[] { "已焚烧：{0} 个物品，{1} 点", "Yakılan: {0} eşya, {1} puan" },
         };
+    }
+
+    public enum Language
+    {
+        English,
+        Chinese,
+        Turkish,
     }
 }
