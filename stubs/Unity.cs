@@ -1,7 +1,6 @@
 // A plain stand-in for Unity's engine API, so the plug-in's code can compile and run without
 // Unity. Nothing is drawn: objects only keep what is set on them.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Reflection;
@@ -28,7 +27,6 @@ namespace UnityEngine
         public bool Equals(Vector2 o) => this == o;
         public override bool Equals(object o) => o is Vector2 v && this == v;
         public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2);
-        public override string ToString() => $"({x:F2}, {y:F2})";
     }
 
     public struct Vector3 : IEquatable<Vector3>
@@ -49,26 +47,17 @@ namespace UnityEngine
         public bool Equals(Vector3 o) => this == o;
         public override bool Equals(object o) => o is Vector3 v && this == v;
         public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2);
-        public override string ToString() => $"({x:F2}, {y:F2}, {z:F2})";
     }
 
     public struct Vector4 : IEquatable<Vector4>
     {
         public float x, y, z, w;
         public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
-        public static Vector4 zero => new Vector4(0, 0, 0, 0);
-        public static Vector4 one => new Vector4(1, 1, 1, 1);
-        public static Vector4 operator +(Vector4 a, Vector4 b) => new Vector4(a.x + b.x, a.y + b.y, a.z + b.z, a.w + b.w);
-        public static Vector4 operator -(Vector4 a, Vector4 b) => new Vector4(a.x - b.x, a.y - b.y, a.z - b.z, a.w - b.w);
-        public static Vector4 operator *(Vector4 a, float d) => new Vector4(a.x * d, a.y * d, a.z * d, a.w * d);
-        public static Vector4 operator *(float d, Vector4 a) => a * d;
-        public static Vector4 operator /(Vector4 a, float d) => new Vector4(a.x / d, a.y / d, a.z / d, a.w / d);
         public static bool operator ==(Vector4 a, Vector4 b) => a.x == b.x && a.y == b.y && a.z == b.z && a.w == b.w;
         public static bool operator !=(Vector4 a, Vector4 b) => !(a == b);
         public bool Equals(Vector4 o) => this == o;
         public override bool Equals(object o) => o is Vector4 v && this == v;
         public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2) ^ (w.GetHashCode() >> 1);
-        public override string ToString() => $"({x:F2}, {y:F2}, {z:F2}, {w:F2})";
     }
 
     public struct Color : IEquatable<Color>
@@ -77,7 +66,6 @@ namespace UnityEngine
         public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
         public Color(float r, float g, float b) : this(r, g, b, 1) { }
         public static Color white => new Color(1, 1, 1, 1);
-        public static Color black => new Color(0, 0, 0, 1);
         public static Color clear => new Color(0, 0, 0, 0);
         // Linear to gamma space; alpha is not a colour channel, so it stays.
         public Color gamma => new Color(Gamma(r), Gamma(g), Gamma(b), a);
@@ -87,7 +75,6 @@ namespace UnityEngine
         public bool Equals(Color o) => this == o;
         public override bool Equals(object o) => o is Color c && this == c;
         public override int GetHashCode() => r.GetHashCode() ^ (g.GetHashCode() << 2) ^ (b.GetHashCode() >> 2) ^ (a.GetHashCode() >> 1);
-        public override string ToString() => $"RGBA({r:F3}, {g:F3}, {b:F3}, {a:F3})";
     }
 
     public struct Rect
@@ -98,17 +85,12 @@ namespace UnityEngine
         public float yMin => y;
         public float xMax => x + width;
         public float yMax => y + height;
-        public override string ToString() => $"(x:{x:F2}, y:{y:F2}, width:{width:F2}, height:{height:F2})";
     }
 
     public static class Mathf
     {
         public static float Max(float a, float b) => a > b ? a : b;
         public static int Max(int a, int b) => a > b ? a : b;
-        public static float Min(float a, float b) => a < b ? a : b;
-        public static int Min(int a, int b) => a < b ? a : b;
-        public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
-        public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
     }
 
     public static class Time
@@ -138,7 +120,6 @@ namespace UnityEngine
         public static implicit operator bool(Object o) => !Dead(o);
         public override bool Equals(object o) => ReferenceEquals(this, o);
         public override int GetHashCode() => base.GetHashCode();
-        public override string ToString() => name + " (" + GetType().FullName + ")";
 
         // Both destroy at once here; Unity's Destroy waits for the end of the frame.
         public static void Destroy(Object obj) => DestroyImmediate(obj);
@@ -160,7 +141,6 @@ namespace UnityEngine
             else obj.destroyed = true;
         }
 
-        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null, true);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false);
 
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
@@ -326,7 +306,7 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour { }
 
     // No rotation or scale in the maths: world position is the sum of local positions up the tree.
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal Transform parentNode;
         internal List<Transform> children = new List<Transform>();
@@ -342,8 +322,6 @@ namespace UnityEngine
         public Transform parent { get => parentNode; set => SetParent(value, true); }
         public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
-        public int GetSiblingIndex() => parentNode == null ? 0 : parentNode.children.IndexOf(this);
-        public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
 
         public void SetParent(Transform p) => SetParent(p, true);
 
@@ -464,41 +442,17 @@ namespace UnityEngine
             this.width = width;
             this.height = height;
             format = textureFormat;
-            this.mipChain = mipChain;
-            this.linear = linear;
         }
 
         public TextureFormat format { get; private set; }
-        public bool mipChain { get; }
-        public bool linear { get; }
-        public bool isReadable { get; private set; } = true;
-
-        public void SetPixels(Color[] colors)
-        {
-            if (!isReadable) throw new InvalidOperationException("Texture '" + name + "' is not readable");
-            if (colors == null || colors.Length != width * height) throw new ArgumentException("SetPixels needs width*height colours");
-            pixels = (Color[])colors.Clone();
-        }
-
-        public Color[] GetPixels()
-        {
-            if (!isReadable) throw new InvalidOperationException("Texture '" + name + "' is not readable");
-            return pixels != null ? (Color[])pixels.Clone() : new Color[width * height];
-        }
-
-        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
-        {
-            if (makeNoLongerReadable) { isReadable = false; pixels = null; }
-        }
-
+        public void SetPixels(Color[] colors) => pixels = (Color[])colors.Clone();
+        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
         public void Compress(bool highQuality) => format = TextureFormat.DXT5;
 
-        internal void Loaded(int w, int h, bool readable)
+        internal void Loaded(int w, int h)
         {
             width = w;
             height = h;
-            pixels = null;
-            isReadable = readable;
         }
     }
 
@@ -507,7 +461,7 @@ namespace UnityEngine
         static readonly byte[] PngSignature = { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A };
 
         // Only reads a PNG's size from its IHDR chunk; the pixels themselves are not decoded.
-        public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable = false)
+        public static bool LoadImage(this Texture2D tex, byte[] data)
         {
             if (tex == null || data == null || data.Length < 24) return false;
             for (int i = 0; i < 8; i++)
@@ -515,7 +469,7 @@ namespace UnityEngine
             if (data[12] != 'I' || data[13] != 'H' || data[14] != 'D' || data[15] != 'R') return false;
             int w = BigEndian(data, 16), h = BigEndian(data, 20);
             if (w <= 0 || h <= 0) return false;
-            tex.Loaded(w, h, !markNonReadable);
+            tex.Loaded(w, h);
             return true;
         }
 
@@ -542,7 +496,6 @@ namespace UnityEngine
         public Vector4[] tangents { get; set; } = new Vector4[0];
         public Vector2[] uv { get; set; } = new Vector2[0];
         public Rendering.IndexFormat indexFormat { get; set; }
-        public int vertexCount => vertices.Length;
 
         public int subMeshCount
         {
@@ -561,7 +514,6 @@ namespace UnityEngine
             tris[submesh] = (int[])triangles.Clone();
         }
 
-        public int[] GetTriangles(int submesh) => (int[])tris[submesh].Clone();
         public void RecalculateBounds() { }
 
         internal override Object Copy()
@@ -610,17 +562,12 @@ namespace UnityEngine
     }
 
     // Not a UnityEngine.Object, as in Unity. It only keeps a copy of the last data set.
-    public sealed class ComputeBuffer : IDisposable
+    public sealed class ComputeBuffer
     {
-        Array data;
+        public Array data;
 
-        public ComputeBuffer(int count, int stride) { this.count = count; this.stride = stride; }
-        public int count { get; }
-        public int stride { get; }
+        public ComputeBuffer(int count, int stride) { }
         public void SetData(Array data) => this.data = (Array)data.Clone();
-        public void GetData(Array data) { if (this.data != null) Array.Copy(this.data, data, Math.Min(data.Length, this.data.Length)); }
-        public void Release() => data = null;
-        public void Dispose() => Release();
     }
 }
 

@@ -32,34 +32,21 @@ namespace UnityEngine.UI
 
     public struct ColorBlock
     {
-        public Color normalColor, highlightedColor, pressedColor, selectedColor, disabledColor;
-        public float colorMultiplier, fadeDuration;
-
-        public static ColorBlock defaultColorBlock => new ColorBlock
-        {
-            normalColor = Color.white,
-            highlightedColor = new Color(0.95f, 0.95f, 0.95f),
-            pressedColor = new Color(0.8f, 0.8f, 0.8f),
-            selectedColor = new Color(0.95f, 0.95f, 0.95f),
-            disabledColor = new Color(0.8f, 0.8f, 0.8f, 0.5f),
-            colorMultiplier = 1,
-            fadeDuration = 0.1f,
-        };
+        public Color normalColor, highlightedColor, pressedColor, selectedColor;
+        public float fadeDuration;
     }
 
     public struct Navigation
     {
         public enum Mode { None, Horizontal, Vertical, Automatic, Explicit }
         public Mode mode;
-        public static Navigation defaultNavigation => new Navigation { mode = Mode.Automatic };
     }
 
     public class Selectable : MonoBehaviour
     {
         public Graphic targetGraphic { get; set; }
-        public ColorBlock colors { get; set; } = ColorBlock.defaultColorBlock;
-        public Navigation navigation { get; set; } = Navigation.defaultNavigation;
-        public bool interactable { get; set; } = true;
+        public ColorBlock colors { get; set; }
+        public Navigation navigation { get; set; }
     }
 
     public class Button : Selectable
