@@ -13,7 +13,7 @@ public static partial class LDB
         {
             isAssembler = assembler, assemblerRecipeType = assembler ? ERecipeType.Assemble : ERecipeType.None,
             isPowerGen = generator, fuelMask = (short)(generator ? 1 : 0), useFuelPerTick = generator ? 45000 : 0, genEnergyPerTick = generator ? 36000 : 0,
-            isStorage = !assembler && !generator, lodCount = 1, lodMeshes = new[] { new Mesh() },
+            lodCount = 1, lodMeshes = new[] { new Mesh() },
             lodMaterials = new[] { new[] { look } }, lodBlueprintMaterials = new[] { new[] { look } },
             lodVertas = new VertaBuffer[1], lodSubmeshIgnores = new[] { new bool[1] },
         };

@@ -11,7 +11,7 @@ public enum EFactoryIOTargetType : uint
 
 public struct EntityData
 {
-    public int id, protoId, beltId, assemblerId, powerGenId;
+    public int id, beltId, assemblerId, powerGenId;
 }
 
 public class RecipeExecuteData
@@ -22,7 +22,7 @@ public class RecipeExecuteData
 
 public struct AssemblerComponent
 {
-    public int id, entityId, recipeId, speedOverride;
+    public int id, entityId, speedOverride;
     public RecipeExecuteData recipeExecuteData;
     public int[] served, needs, produced;
 }
@@ -39,7 +39,7 @@ public struct SiloComponent { public int id, bulletId, bulletCount; }
 public struct LabComponent { public int id; public RecipeExecuteData recipeExecuteData; public int[] produced; }
 public struct BeltComponent { public int id, segPathId, pivotOnPath; }
 public struct StationStore { public int itemId, count; }
-public class StationComponent { public int id; public StationStore[] storage; }
+public class StationComponent { public StationStore[] storage; }
 public struct Cargo { public int item; public byte stack, inc; }
 
 public class FactorySystem
@@ -137,14 +137,14 @@ public class PlanetFactory
     {
         int id = entityCursor++;
         PrefabDesc desc = LDB.items.Select(itemId).prefabDesc;
-        entityPool[id] = new EntityData { id = id, protoId = itemId };
+        entityPool[id] = new EntityData { id = id };
         if (desc.isAssembler)
         {
             RecipeProto recipe = LDB.recipes.Select(recipeId);
             int asm = entityPool[id].assemblerId = factorySystem.assemblerCursor++;
             factorySystem.assemblerPool[asm] = new AssemblerComponent
             {
-                id = asm, entityId = id, recipeId = recipeId, speedOverride = 1,
+                id = asm, entityId = id, speedOverride = 1,
                 recipeExecuteData = new RecipeExecuteData
                 {
                     requires = recipe.Items, requireCounts = recipe.ItemCounts, products = recipe.Results,

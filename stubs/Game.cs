@@ -7,7 +7,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public enum EItemType { Unknown, Resource, Material, Component, Product, Logistics, Production, Decoration, Weapon, Matrix }
+public enum EItemType { Unknown, Resource, Material, Component, Logistics, Production }
 public enum ERecipeType { None, Smelt, Chemical, Refine, Assemble }
 public enum EObjectType { Entity, Vegetable, VeinGroup }
 public enum ERuinType { None, Normal }
@@ -113,7 +113,7 @@ public class ThemeProto : Proto
 
 public class PrefabDesc
 {
-    public bool isAssembler, isPowerGen, isStorage;
+    public bool isAssembler, isPowerGen;
     public ERecipeType assemblerRecipeType;
     public short fuelMask;
     public long useFuelPerTick, genEnergyPerTick;
@@ -331,7 +331,7 @@ public struct GRID
 
 public class StorageComponent
 {
-    public int id, size;
+    public int size;
     public GRID[] grids;
     public StorageComponent topStorage, previousStorage;     // a stack of storages, bottom to top
 

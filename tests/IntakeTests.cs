@@ -97,7 +97,7 @@ namespace TrashStation.Tests
             factory.factoryStorage.storagePool[1] = bottom;
             Assert.Equal(1101, Pick(EFactoryIOTargetType.Storage, 1));
             Assert.Equal(1, bottom.grids[0].count);
-            factory.transport.stationPool[1] = new StationComponent { id = 1, storage = new[] { new StationStore { itemId = 1000, count = 5 }, new StationStore { itemId = 1301, count = 3 } } };
+            factory.transport.stationPool[1] = new StationComponent { storage = new[] { new StationStore { itemId = 1000, count = 5 }, new StationStore { itemId = 1301, count = 3 } } };
             Assert.Equal(1301, Pick(EFactoryIOTargetType.Station, 1));
             Assert.Equal(2, factory.transport.stationPool[1].storage[1].count);
             var smelter = factory.entityPool[factory.Build(Plugin.AssemblerItem, 1)].assemblerId;

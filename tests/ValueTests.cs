@@ -108,5 +108,14 @@ namespace TrashStation.Tests
             keys.UnionWith(Enumerable.Range(101, 10));
             Assert.Equal(0, Value.Slot(keys, new[] { -1, 3, 1 }));
         }
+
+        [Fact]
+        public void TechWithoutTreeOrPrerequisite()
+        {
+            Tech.Layout(new TechProto[0], out var left, out var right, out var y);
+            Assert.Equal((0f, 0f, 0f), (left, right, y));
+            var tech = Tech.New(1, "a", "b", "c", new[] { 99999 }, new int[0], default);
+            Assert.Equal((null, 0L), (tech.Items, tech.HashNeeded));
+        }
     }
 }
