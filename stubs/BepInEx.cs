@@ -113,18 +113,15 @@ namespace BepInEx.Configuration
     public class ConfigEntry<T>
     {
         public T Value { get; set; }
-        public ConfigDescription Description { get; internal set; }
     }
 
     public class ConfigFile
     {
-        public string ConfigFilePath { get; }
         readonly Dictionary<string, string> read = new Dictionary<string, string>();
 
         // Reads "[Section]" and "Key = Value" lines when the file exists.
         public ConfigFile(string configPath, bool saveOnInit)
         {
-            ConfigFilePath = configPath;
             if (!File.Exists(configPath)) return;
             string section = "";
             foreach (string raw in File.ReadAllLines(configPath))
@@ -153,7 +150,7 @@ namespace BepInEx.Configuration
                 }
                 catch (Exception e) when (e is FormatException || e is ArgumentException || e is OverflowException) { }
             if (configDescription?.AcceptableValues != null) value = (T)configDescription.AcceptableValues.Clamp(value);
-            return new ConfigEntry<T> { Value = value, Description = configDescription };
+            return new ConfigEntry<T> { Value = value };
         }
     }
 }

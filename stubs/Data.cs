@@ -26,7 +26,7 @@ public static partial class LDB
 
     static void Recipe(int id, ERecipeType type, int[] items, int[] counts, int made, int madeCount)
     {
-        recipes.Add(new RecipeProto { ID = id, Name = "Recipe " + id, name = "Recipe " + id, Type = type, TimeSpend = 60, Items = items, ItemCounts = counts, Results = new[] { made }, ResultCounts = new[] { madeCount }, GridIndex = 0 });
+        recipes.Add(new RecipeProto { ID = id, Name = "Recipe " + id, name = "Recipe " + id, Type = type, TimeSpend = 60, Items = items, ItemCounts = counts, Results = new[] { made }, ResultCounts = new[] { madeCount } });
     }
 
     // Loads the game's data once.

@@ -16,7 +16,7 @@ public struct EntityData
 
 public class RecipeExecuteData
 {
-    public int[] requires, requireCounts, products, productCounts;
+    public int[] requires, requireCounts, products;
     public int timeSpend;
 }
 
@@ -147,8 +147,7 @@ public class PlanetFactory
                 id = asm, entityId = id, speedOverride = 1,
                 recipeExecuteData = new RecipeExecuteData
                 {
-                    requires = recipe.Items, requireCounts = recipe.ItemCounts, products = recipe.Results,
-                    productCounts = recipe.ResultCounts, timeSpend = recipe.TimeSpend,
+                    requires = recipe.Items, requireCounts = recipe.ItemCounts, products = recipe.Results, timeSpend = recipe.TimeSpend,
                 },
                 served = new int[recipe.Items.Length], needs = (int[])recipe.Items.Clone(), produced = new int[recipe.Results.Length],
             };

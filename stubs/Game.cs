@@ -16,10 +16,12 @@ public enum VertType { Reform9 = 9 }    // floats per vertex per frame
 public class Proto
 {
     public int ID;
-    public string Name, name;
+    public string Name, name, IconPath;
+    Sprite _iconSprite;
+    public Sprite iconSprite { get { return _iconSprite ?? (_iconSprite = Icon(IconPath)); } }
 
     // The game loads the icon at its path; here a blank sprite carries the path as its name.
-    internal static Sprite Icon(string path)
+    static Sprite Icon(string path)
     {
         if (path == null) return null;
         Sprite sprite = Sprite.Create(new Texture2D(80, 80, TextureFormat.RGBA32, false), new Rect(0, 0, 80, 80), new Vector2(0.5f, 0.5f));
@@ -54,7 +56,7 @@ public class ProtoSet<T> where T : Proto
 public class ItemProto : Proto
 {
     public EItemType Type;
-    public string description, IconPath;
+    public string description;
     public int GridIndex, BuildIndex, StackSize = 100, ModelIndex, HpMax, FuelType;
     public long HeatValue;
     public int[] DescFields;
@@ -62,8 +64,6 @@ public class ItemProto : Proto
     public List<RecipeProto> recipes, handcrafts;
     public RecipeProto handcraft, maincraft;
     public int handcraftProductCount, maincraftProductCount;
-    Sprite _iconSprite;
-    public Sprite iconSprite { get { return _iconSprite ?? (_iconSprite = Icon(IconPath)); } }
 
     // Item ids by fuel mask: the fuels a generator of that mask takes.
     public static int[][] fuelNeeds = new int[64][];
@@ -80,21 +80,17 @@ public class RecipeProto : Proto
     public bool Handcraft = true;
     public int TimeSpend, GridIndex;
     public int[] Items, ItemCounts, Results, ResultCounts;
-    public string Description, IconPath;
+    public string Description;
     public TechProto preTech;
-    Sprite _iconSprite;
-    public Sprite iconSprite { get { return _iconSprite ?? (_iconSprite = Icon(IconPath)); } }
     public string madeFromString { [MethodImpl(MethodImplOptions.NoInlining)] get { return Type.ToString(); } }
 }
 
 public class TechProto : Proto
 {
-    public string Desc, description, IconPath;
+    public string Desc, description;
     public int[] PreTechs, UnlockRecipes, Items, ItemPoints;
     public long HashNeeded;
     public Vector2 Position;
-    Sprite _iconSprite;
-    public Sprite iconSprite { get { return _iconSprite ?? (_iconSprite = Icon(IconPath)); } }
 }
 
 public class ModelProto : Proto
