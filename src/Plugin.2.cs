@@ -81,7 +81,7 @@ namespace TrashStation
                     for (int col = 0; col < plan.protos.GetLength(1); col++)
                         if (plan.protos[row, col] != null)
                         {
-                            plan.keys.Add(row * 100 + col);            // it already has a place
+                            if (!mine.Contains(plan.protos[row, col])) plan.keys.Add(row * 100 + col);  // it already has a place
                             plan.shown.Add(plan.protos[row, col]);
                         }
             // The converter is placed first, since the incinerator falls back to the converter's
