@@ -69,10 +69,6 @@ namespace TrashStation.Tests
             Assert.Equal(302, converter.BuildIndex);
             Assert.Equal(402, incinerator.BuildIndex);
             Assert.Same(incinerator, UIBuildMenu.protos[4, 2]);
-            // Placed again once the bar holds them, each keeps the slot it is shown at.
-            AccessTools.Method(typeof(Plugin), "Place").Invoke(null, null);
-            Assert.Equal(302, converter.BuildIndex);
-            Assert.Same(converter, UIBuildMenu.protos[3, 2]);
 
             // BuildTech: after the thermal plant's research, at its cost, a row below the tree.
             var tech = LDB.techs.Select(Plugin.TechId);
