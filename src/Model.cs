@@ -262,21 +262,21 @@ namespace TrashStation
             // Cells without a swatch stay clear. Per swatch, floats 0-2 are albedo RGB. Floats 3
             // and 4 go to detail red and alpha, with green 1 and blue 0. Floats 5-7 are emission
             // RGB.
-            for (int light = 0; light < swatches && light < Grid * Grid; light++)
+            for (int swatch = 0; swatch < swatches && swatch < Grid * Grid; swatch++)
             {
-                int p = light * Swatch;
-                var rust = new Color(palette[p], palette[p + 1], palette[p + 2], 0);
-                var satin = new Color(palette[p + 3], 1, 0, palette[p + 4]);
-                var heat = new Color(palette[p + 5], palette[p + 6], palette[p + 7], 0);
+                int p = swatch * Swatch;
+                var albedoColor = new Color(palette[p], palette[p + 1], palette[p + 2], 0);
+                var detailColor = new Color(palette[p + 3], 1, 0, palette[p + 4]);
+                var emissionColor = new Color(palette[p + 5], palette[p + 6], palette[p + 7], 0);
                 // Cells fill row by row, so swatch 5 starts at x0 8 and z0 8.
-                int x0 = light % Grid * Swatch, z0 = light / Grid * Swatch;
+                int x0 = swatch % Grid * Swatch, z0 = swatch / Grid * Swatch;
                 for (int z = z0; z < z0 + Swatch; z++)
                     for (int x = x0; x < x0 + Swatch; x++)
                     {
                         int i = z * Size + x;
-                        albedo[i] = rust;
-                        detail[i] = satin;
-                        emission[i] = heat;
+                        albedo[i] = albedoColor;
+                        detail[i] = detailColor;
+                        emission[i] = emissionColor;
                     }
             }
 

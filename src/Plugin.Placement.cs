@@ -60,10 +60,10 @@ namespace TrashStation
                 return key > 0 ? key / 100 : fallback;
             }
             Arranged plan = default;
-            var built = Traverse.Create(typeof(UIBuildMenu));
+            var menu = Traverse.Create(typeof(UIBuildMenu));
             // The build bar's list is read only once the game has loaded it; otherwise keys come
             // from BuildIndex alone.
-            plan.protos = built.Field<bool>("staticLoaded").Value ? built.Field<ItemProto[,]>("protos").Value : null;
+            plan.protos = menu.Field<bool>("staticLoaded").Value ? menu.Field<ItemProto[,]>("protos").Value : null;
             // This mod's own protos are left out, so their current cells and keys do not count as
             // taken.
             HashSet<Proto> mine = new HashSet<Proto>(outputRecipes) { converter, incinerator, converterRecipe, incineratorRecipe };

@@ -12,13 +12,13 @@ namespace TrashStation
         {
             // Only recipes whose item and count arrays match in length are used, and the
             // converter's own type is left out.
-            List<Value.Recipe> rendered = LDB.recipes.dataArray
+            List<Value.Recipe> recipes = LDB.recipes.dataArray
                 .Where(x => x?.Items != null && x.Results != null && x.ItemCounts != null
                             && x.ResultCounts != null && x.Items.Length == x.ItemCounts.Length
                             && x.Results.Length == x.ResultCounts.Length && x.Type != RecipeType)
                 .Select(x => new Value.Recipe
                 { In = x.Items, InN = x.ItemCounts, Out = x.Results, OutN = x.ResultCounts }).ToList();
-            var costs = Value.Costs(rendered, Value.FixedCosts);
+            var costs = Value.Costs(recipes, Value.FixedCosts);
             int max = LDB.items.dataArray.Max(i => i == null ? 0 : i.ID) + 1;
             int[] priced = new int[max];
             long[] heated = new long[max];
@@ -34,9 +34,9 @@ namespace TrashStation
                 {
                     priced[item.ID] = Value.Points(costs.TryGetValue(item.ID, out double amount) ? amount : 0, item.HeatValue);
                     // The heat it is worth in an incinerator: a fuel keeps its own.
-                    bool third = item.HeatValue > 0;
-                    heated[item.ID] = third ? item.HeatValue : Value.Heat(priced[item.ID]);
-                    levels[item.ID] = (byte)(third ? 0 : Value.Level(priced[item.ID]));
+                    bool fuel = item.HeatValue > 0;
+                    heated[item.ID] = fuel ? item.HeatValue : Value.Heat(priced[item.ID]);
+                    levels[item.ID] = (byte)(fuel ? 0 : Value.Level(priced[item.ID]));
                     // The level shows as 25% per level, so level 2 reads " +50%". This runs once,
                     // since Setup is guarded by ready.
                     item.description += "\n" + Lang.F("Trash points: {0} ({1} of power in an incinerator)", priced[item.ID], Value.Energy(heated[item.ID] * perPoint))
@@ -48,7 +48,7 @@ namespace TrashStation
             // All three are assigned together at the end, so a failure above leaves the earlier
             // tables in place.
             Points = priced; Heat = heated; Levels = levels;
-            Log.LogInfo("Points for " + priced.Count(p => p > 0) + " items, from " + rendered.Count
+            Log.LogInfo("Points for " + priced.Count(p => p > 0) + " items, from " + recipes.Count
                 + " recipes; prices " + string.Join(", ", Value.Outputs.Select(o => o + "=" + Value.Price(o))));
         }
 

@@ -395,11 +395,11 @@ namespace TrashStation
             gen.fuelMask = 32; // heat only
             // Power per point at the copied plant's own ratio of power to fuel (0.8 if it has none),
             // so 80 kJ of power per point and 6.67 MW at 5000 points a minute.
-            double energy = gen.useFuelPerTick > 0 ? (double)gen.genEnergyPerTick / gen.useFuelPerTick : 0.8;
+            double ratio = gen.useFuelPerTick > 0 ? (double)gen.genEnergyPerTick / gen.useFuelPerTick : 0.8;
             // Truncated to whole joules: 5000 gives 138888.
             UseFuelPerTick = (long)(MaxPointsPerMinute * 100000.0 / 3600);
-            GenEnergyPerTick = (long)(UseFuelPerTick * energy);
-            PowerPerPoint = 100000.0 * energy;
+            GenEnergyPerTick = (long)(UseFuelPerTick * ratio);
+            PowerPerPoint = 100000.0 * ratio;
             foreach (PrefabDesc d in new PrefabDesc[] { gen, incinerator.prefabDesc })
                 if (d != null)
                 {
