@@ -12,8 +12,8 @@ namespace TrashStation
         private const float MinWidth = 330f;
 
         // The building's own recipe type, and a recipe it makes.
-        private const ERecipeType ConverterType = (ERecipeType)97;
-        private const int RecipeId = 9704;
+        private const ERecipeType ConverterType = Plugin.RecipeType;
+        private const int RecipeId = Plugin.FirstOutputRecipe;
 
         // What the game authored in one layout, for the other to return to.
         private static Vector2 pickerSize, contentSize, contentPos;

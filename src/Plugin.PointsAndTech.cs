@@ -29,7 +29,7 @@ namespace TrashStation
             foreach (var theme in LDB.themes.dataArray)
                 if (theme != null && theme.WaterItemId > 0) liquids.Add(theme.WaterItemId);
             foreach (ItemProto item in LDB.items.dataArray)
-                if (item != null && item.ID != PointsItem && item.ID != FirstOutputRecipe && !Value.Outputs.Contains(item.ID)
+                if (item != null && item.ID != PointsItem && item.ID != HeatItem && !Value.Outputs.Contains(item.ID)
                     && !liquids.Contains(item.ID))
                 {
                     priced[item.ID] = Value.Points(costs.TryGetValue(item.ID, out double amount) ? amount : 0, item.HeatValue);
@@ -44,7 +44,7 @@ namespace TrashStation
                 }
             // Each returned point is worth exactly 1.
             priced[PointsItem] = 1;
-            heated[FirstOutputRecipe] = 100000;     // the heat item shares this id: 100 kJ each
+            heated[HeatItem] = 100000;     // 100 kJ each
             // All three are assigned together at the end, so a failure above leaves the earlier
             // tables in place.
             Points = priced; Heat = heated; Levels = levels;

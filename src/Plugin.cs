@@ -27,8 +27,7 @@ namespace TrashStation
         public const int TechId = 1964;
         /// <summary>
         /// The heat item shares the number 9704 with the first output recipe; items and recipes are
-        /// looked up in separate tables, and BuildPoints uses FirstOutputRecipe to mean the heat
-        /// item.
+        /// looked up in separate tables.
         /// </summary>
         public const int HeatItem = 9704;
         public const int LegacyModel = 700, IncineratorModel = 701, ConverterModel = 702;
@@ -159,15 +158,15 @@ namespace TrashStation
                     "Icons/ItemRecipe/accumulator-full", 0, 10000000, EItemType.Material);
                 // FuelType 32 matches the fuelMask that Adopt gives the incinerator, so only an
                 // incinerator burns heat; each item is 100 kJ.
-                heat.FuelType = 32; heat.HeatValue = 100000L;
+                heat.FuelType = FuelMask; heat.HeatValue = 100000L;
 
                 // The recipe id equals the item id, which Unlocked relies on. Ingredients may
                 // later drop inputs after the first one.
-                converterRecipe = CommonAPI.Systems.ProtoRegistry.RegisterRecipe(ConverterItem, (ERecipeType)4, 180,
+                converterRecipe = CommonAPI.Systems.ProtoRegistry.RegisterRecipe(ConverterItem, ERecipeType.Assemble, 180,
                     new[] { AssemblerItem, 1103, 1301 },
                     new[] { 1, 8, 4 }, new[] { ConverterItem }, new[] { 1 }, "", 0, 1,
                     Lang.T("Trash Converter"), "Icons/ItemRecipe/assembler-1");
-                incineratorRecipe = CommonAPI.Systems.ProtoRegistry.RegisterRecipe(IncineratorItem, (ERecipeType)4, 180,
+                incineratorRecipe = CommonAPI.Systems.ProtoRegistry.RegisterRecipe(IncineratorItem, ERecipeType.Assemble, 180,
                     new[] { PlantItem, 1103, 1301 },
                     new[] { 1, 8, 4 }, new[] { IncineratorItem }, new[] { 1 }, "", 0, 1,
                     Lang.T("Incinerator"), "Icons/ItemRecipe/fuel-plant");
@@ -392,7 +391,7 @@ namespace TrashStation
             PrefabDesc gen = incineratorModel.prefabDesc;
             if (gen == null || !gen.isPowerGen) throw new InvalidOperationException("the copied thermal plant has no generator");
             // With mask 32 only the heat item fits, since it is the item whose FuelType is 32.
-            gen.fuelMask = 32; // heat only
+            gen.fuelMask = FuelMask; // heat only
             // Power per point at the copied plant's own ratio of power to fuel (0.8 if it has none),
             // so 80 kJ of power per point and 6.67 MW at 5000 points a minute.
             double ratio = gen.useFuelPerTick > 0 ? (double)gen.genEnergyPerTick / gen.useFuelPerTick : 0.8;
@@ -403,7 +402,7 @@ namespace TrashStation
             foreach (PrefabDesc d in new PrefabDesc[] { gen, incinerator.prefabDesc })
                 if (d != null)
                 {
-                    d.fuelMask = 32;
+                    d.fuelMask = FuelMask;
                     d.useFuelPerTick = UseFuelPerTick;
                     d.genEnergyPerTick = GenEnergyPerTick;
                 }

@@ -12,7 +12,7 @@ namespace TrashStation
 	static class Trash
 	{
 		// The converter's only input, and the fuel an incinerator holds once it burns.
-		const int Scrap = 9703, SpentScrap = 9704;
+		const int Scrap = Plugin.PointsItem, SpentScrap = Plugin.HeatItem;
 
 		static Text stockText;
 
@@ -73,7 +73,7 @@ namespace TrashStation
 		{
 			var pool = factory.powerSystem?.genPool;
 			return pool != null && genId > 0 && genId < pool.Length
-				&& pool[genId].id == genId && pool[genId].fuelMask == 32;
+				&& pool[genId].id == genId && pool[genId].fuelMask == Plugin.FuelMask;
 		}
 
 		[HarmonyPrefix]
@@ -599,7 +599,7 @@ namespace TrashStation
 				for (int id = 1; id < power.genCursor; id++)
 				{
 					ref var gen = ref power.genPool[id];
-					if (gen.id != id || gen.fuelMask != 32) continue;
+					if (gen.id != id || gen.fuelMask != Plugin.FuelMask) continue;
 					// Old scrap fuel is renamed to spent scrap, the same id Burn keeps in the
 					// slot.
 					if (gen.fuelId == Scrap) gen.fuelId = SpentScrap;
