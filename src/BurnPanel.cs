@@ -395,7 +395,6 @@ namespace TrashStation
         const int RowHeight = 20;
         const int Pad = 8;
         const int Bar = 6;
-        const int Top = 30 + 20;
         /// <summary>
         /// Inset of the owner's background frame. The beside panel and its glass copy are laid out
         /// against these margins.

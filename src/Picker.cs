@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace TrashStation
 {
-    // A single row instead of two, and the sorting buttons hid.
+    // A single row instead of two, and the sorting buttons hidden.
     internal static class Picker
     {
         private const float Cell = 46f;

@@ -38,7 +38,6 @@ namespace TrashStation
         /// type so that output prices never feed back into item costs.
         /// </summary>
         public const ERecipeType RecipeType = (ERecipeType)97;
-        private const int Unplaced = 1;
         public const short FuelMask = 32;
 
         internal static ManualLogSource Log;
@@ -126,35 +125,34 @@ namespace TrashStation
 
             // Setup is one of these patches; it runs later, once loading ends, and finishes the
             // protos registered below.
-            Harmony harmony = new Harmony(Guid);
-            patcher = harmony;
-            harmony.PatchAll(typeof(Plugin));
-            harmony.PatchAll(typeof(Trash));
-            harmony.PatchAll(typeof(Picker));
+            patcher = new Harmony(Guid);
+            patcher.PatchAll(typeof(Plugin));
+            patcher.PatchAll(typeof(Trash));
+            patcher.PatchAll(typeof(Picker));
 
-            using (CommonAPI.Systems.ProtoRegistry.StartModLoad(Guid))
+            using (ProtoRegistry.StartModLoad(Guid))
             {
-                converter = CommonAPI.Systems.ProtoRegistry.RegisterItem(ConverterItem, Lang.T("Trash Converter"), Lang.T(ConverterDesc),
+                converter = ProtoRegistry.RegisterItem(ConverterItem, Lang.T("Trash Converter"), Lang.T(ConverterDesc),
                     "Icons/ItemRecipe/assembler-1", 0, 50, EItemType.Production);
-                converterModel = CommonAPI.Systems.ProtoRegistry.RegisterModel(ConverterModel, converter,
+                converterModel = ProtoRegistry.RegisterModel(ConverterModel, converter,
                     "Entities/Prefabs/assembler-mk-1", null, new[] { 22, 11, 12, 1, 40 });
                 // Adopt later overwrites this health with the copied building's, so 30000 stays
                 // only if the assembler is not found.
                 Ruins(converterModel, 388, 4, 30000);
 
-                ModelProto legacy = CommonAPI.Systems.ProtoRegistry.RegisterModel(LegacyModel, "Entities/Prefabs/storage-1");
+                ModelProto legacy = ProtoRegistry.RegisterModel(LegacyModel, "Entities/Prefabs/storage-1");
                 Ruins(legacy, 390, 4, 24000);
-                incinerator = CommonAPI.Systems.ProtoRegistry.RegisterItem(IncineratorItem, Lang.T("Incinerator"), Lang.T(IncineratorDesc),
+                incinerator = ProtoRegistry.RegisterItem(IncineratorItem, Lang.T("Incinerator"), Lang.T(IncineratorDesc),
                     "Icons/ItemRecipe/fuel-plant", 0, 50, EItemType.Production);
-                incineratorModel = CommonAPI.Systems.ProtoRegistry.RegisterModel(IncineratorModel, incinerator,
+                incineratorModel = ProtoRegistry.RegisterModel(IncineratorModel, incinerator,
                     "Entities/Prefabs/power-generator", null, new[] { 53, 4, 5, 6, 1, 40 });
                 Ruins(incineratorModel, 388, 1, 27000);
 
                 // The large stack size lets one building hold all its gathered points or heat as a
                 // single stack.
-                points = CommonAPI.Systems.ProtoRegistry.RegisterItem(PointsItem, Lang.T("Points"), Lang.T(PointsDesc),
+                points = ProtoRegistry.RegisterItem(PointsItem, Lang.T("Points"), Lang.T(PointsDesc),
                     "Icons/ItemRecipe/accumulator-full", 0, 10000000, EItemType.Material);
-                heat = CommonAPI.Systems.ProtoRegistry.RegisterItem(HeatItem, Lang.T("Heat"), Lang.T(HeatDesc),
+                heat = ProtoRegistry.RegisterItem(HeatItem, Lang.T("Heat"), Lang.T(HeatDesc),
                     "Icons/ItemRecipe/accumulator-full", 0, 10000000, EItemType.Material);
                 // FuelType 32 matches the fuelMask that Adopt gives the incinerator, so only an
                 // incinerator burns heat; each item is 100 kJ.
@@ -162,11 +160,11 @@ namespace TrashStation
 
                 // The recipe id equals the item id, which Unlocked relies on. Ingredients may
                 // later drop inputs after the first one.
-                converterRecipe = CommonAPI.Systems.ProtoRegistry.RegisterRecipe(ConverterItem, ERecipeType.Assemble, 180,
+                converterRecipe = ProtoRegistry.RegisterRecipe(ConverterItem, ERecipeType.Assemble, 180,
                     new[] { AssemblerItem, 1103, 1301 },
                     new[] { 1, 8, 4 }, new[] { ConverterItem }, new[] { 1 }, "", 0, 1,
                     Lang.T("Trash Converter"), "Icons/ItemRecipe/assembler-1");
-                incineratorRecipe = CommonAPI.Systems.ProtoRegistry.RegisterRecipe(IncineratorItem, ERecipeType.Assemble, 180,
+                incineratorRecipe = ProtoRegistry.RegisterRecipe(IncineratorItem, ERecipeType.Assemble, 180,
                     new[] { PlantItem, 1103, 1301 },
                     new[] { 1, 8, 4 }, new[] { IncineratorItem }, new[] { 1 }, "", 0, 1,
                     Lang.T("Incinerator"), "Icons/ItemRecipe/fuel-plant");
@@ -177,7 +175,7 @@ namespace TrashStation
                     int make = Value.Outputs[i];
                     // Each output recipe takes points and makes one item; KeepOutOfReplicator and
                     // Adopt read that item as Results[0].
-                    RecipeProto output = CommonAPI.Systems.ProtoRegistry.RegisterRecipe(FirstOutputRecipe + i, RecipeType, 60,
+                    RecipeProto output = ProtoRegistry.RegisterRecipe(FirstOutputRecipe + i, RecipeType, 60,
                         new[] { PointsItem }, new[] { Value.Price(make) }, new[] { make }, new[] { 1 }, "", 0, 1,
                         "Trash Converter: " + make, "Icons/ItemRecipe/assembler-1");
                     // Not made in the replicator.
